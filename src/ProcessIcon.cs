@@ -232,6 +232,7 @@ namespace ValviNor
             }
             catch (InvalidOperationException)
             {}
+            UpdateDeviceStatus(RD_ui.isDeviceReady());
 
             if (isService && lanvevexStatus)
             {
