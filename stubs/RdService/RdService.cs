@@ -35,7 +35,7 @@ namespace RdService
             }
             TcpListener lines = new TcpListener(IPAddress.Loopback, 11099);
             lines.Start();
-            new Thread(() => { while (true) { TcpClient client = lines.AcceptTcpClient(); new Thread(() => Serve(client)) { IsBackground = true }.Start(); } }) { IsBackground = true }.Start();
+            new Thread(() => Accept(lines)) { IsBackground = true }.Start();
             HttpListener http = new HttpListener();
             http.Prefixes.Add("http://localhost:" + port + "/rd/");
             http.Start();
@@ -56,6 +56,15 @@ namespace RdService
                 context.Response.ContentType = "text/xml";
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
+            }
+        }
+
+        static void Accept(TcpListener lines)
+        {
+            while (true)
+            {
+                TcpClient client = lines.AcceptTcpClient();
+                new Thread(() => Serve(client)) { IsBackground = true }.Start();
             }
         }
 
@@ -87,34 +96,40 @@ namespace RdService
             }
             Info();
             String line;
-            while ((line = reader.ReadLine()) != null)
+            try
             {
-                if (line == "STATUS:")
+                while ((line = reader.ReadLine()) != null)
                 {
-                    Info();
+                    if (line == "STATUS:")
+                    {
+                        Info();
+                    }
+                    else if (line == "REGISTER_DEV:")
+                    {
+                        Send("GET_IPIN:");
+                    }
+                    else if (line.StartsWith("REGISTER_REQ:") && ipin != null && line.Substring(13) == ipin)
+                    {
+                        registered = true;
+                        Send("MSG:Device registered.");
+                        Info();
+                    }
+                    else if (line.StartsWith("REGISTER_REQ:"))
+                    {
+                        Send("MSG:IPIN refused.");
+                    }
+                    else if (line == "CHK_UPDATE:")
+                    {
+                        Send(latest > own ? "MSG:Version " + latest + " is available." : "MSG:RD service is up to date.");
+                    }
+                    else
+                    {
+                        picks.Add(line);
+                    }
                 }
-                else if (line == "REGISTER_DEV:")
-                {
-                    Send("GET_IPIN:");
-                }
-                else if (line.StartsWith("REGISTER_REQ:") && ipin != null && line.Substring(13) == ipin)
-                {
-                    registered = true;
-                    Send("MSG:Device registered.");
-                    Info();
-                }
-                else if (line.StartsWith("REGISTER_REQ:"))
-                {
-                    Send("MSG:IPIN refused.");
-                }
-                else if (line == "CHK_UPDATE:")
-                {
-                    Send(latest > own ? "MSG:Version " + latest + " is available." : "MSG:RD service is up to date.");
-                }
-                else
-                {
-                    picks.Add(line);
-                }
+            }
+            catch (IOException)
+            {
             }
         }
 
