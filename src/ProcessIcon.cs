@@ -54,6 +54,7 @@ namespace ValviNor
             {
                 frmstatus.Hide();
                 frmstatus.Dispose();
+                frmstatus = null;
             }
         }
 
@@ -115,6 +116,7 @@ namespace ValviNor
         {
             if (data.Contains("START_CAPTURE"))
             {
+                frmstatus?.Dispose();
                 frmstatus = new frmStatus();
                 frmstatus.AbortEvent += new frmStatus.AbortEventHandler(frmstatus_AbortEvent);
                 frmstatus.resetPositionList();
@@ -128,6 +130,7 @@ namespace ValviNor
                 frmstatus.Hide();
             } else if(data.Contains("GRP_CAPTURE"))
             {
+                frmstatus?.Dispose();
                 frmstatus = new frmStatus();
                 frmstatus.FingerSelectEvent += new frmStatus.FingerSelectEventHandler(sendNextFinger);
                 frmstatus.AbortEvent += new frmStatus.AbortEventHandler(frmstatus_AbortEvent);
@@ -229,6 +232,10 @@ namespace ValviNor
                 {
                     isService = true;
                 }
+                else
+                {
+                    isService = false;
+                }
             }
             catch (InvalidOperationException)
             {}
@@ -295,12 +302,12 @@ namespace ValviNor
             mnuItem.Text = "Test Capture";
             mnuItem.Click += new EventHandler(Capture_Click);
             menu.Items.Add(mnuItem);
-            menu.Items.Add(tsep);
+            menu.Items.Add(new ToolStripSeparator());
             mnuItem = new ToolStripMenuItem();
             mnuItem.Text = "Register Device";
             mnuItem.Click += new EventHandler(Register_Click);
             menu.Items.Add(mnuItem);
-            menu.Items.Add(tsep);
+            menu.Items.Add(new ToolStripSeparator());
 
             mnuItem = new ToolStripMenuItem();
             mnuItem.Text = "Check for Update";
@@ -393,6 +400,7 @@ namespace ValviNor
                     Stream stream = response.GetResponseStream();
                     StreamReader reader = new StreamReader(stream);
                     String responseData = reader.ReadToEnd();
+                    response.Close();
                     XmlSerializer indexSerializer = new XmlSerializer(typeof(PidData), new XmlRootAttribute("PidData"));
                     PidData pidData;
                     using (StringReader strm = new StringReader(responseData))

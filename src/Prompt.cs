@@ -29,7 +29,10 @@ namespace ValviNor
             prompt.Controls.Add(IpinLabel);
             prompt.Controls.Add(textLabel);
             prompt.AcceptButton = confirmation;
-            return prompt.ShowDialog() == DialogResult.OK ? IPin.Text : "";
+            using (prompt)
+            {
+                return prompt.ShowDialog() == DialogResult.OK ? IPin.Text : "";
+            }
         }
     }
 }

@@ -16,10 +16,15 @@ namespace ValviNor.Tests
         Process service;
         ProcessIcon pi;
 
-        void Start(String args = "")
+        void StartService(String args = "")
         {
             service = Process.Start(new ProcessStartInfo("mono", "RdService.exe --ipin 123456 " + args) { UseShellExecute = false, RedirectStandardOutput = true });
             service.StandardOutput.ReadLine();
+        }
+
+        void Start(String args = "")
+        {
+            StartService(args);
             pi = new ProcessIcon();
             pi.Display();
             Assert.True(SpinWait.SpinUntil(() => Field<RegDevice_UI>("RD_ui").isDeviceReady(), 10000));
@@ -167,6 +172,13 @@ namespace ValviNor.Tests
             Assert.Equal("Ready", Icon.ContextMenuStrip.Items["Status"].Text);
             Assert.Equal("Irishield Device Connected.", Icon.BalloonTipText);
             StopService();
+            ClickIcon();
+            Assert.Equal("Service", Icon.ContextMenuStrip.Items["Status"].Text);
+            // a service seen running again by the controller alone, then stopped
+            StartService();
+            ClickIcon();
+            service.Kill();
+            service.WaitForExit();
             ClickIcon();
             Assert.Equal("Service", Icon.ContextMenuStrip.Items["Status"].Text);
         }
