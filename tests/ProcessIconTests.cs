@@ -177,6 +177,7 @@ namespace ValviNor.Tests
             // a service seen running again by the controller alone, then stopped
             StartService();
             ClickIcon();
+            Assert.Equal("Irishield Device", Icon.ContextMenuStrip.Items["Status"].Text);
             service.Kill();
             service.WaitForExit();
             ClickIcon();
