@@ -311,7 +311,7 @@ namespace ValviNor
 
             mnuItem = new ToolStripMenuItem();
             mnuItem.Text = "Check for Update";
-            mnuItem.Click += new EventHandler(Upadte_Click);
+            mnuItem.Click += new EventHandler(Update_Click);
             menu.Items.Add(mnuItem);
 
         }
@@ -332,7 +332,7 @@ namespace ValviNor
             Program.RestartApp();
         }
 
-        void Upadte_Click(Object sender, EventArgs e)
+        void Update_Click(Object sender, EventArgs e)
         {
             if (RD_ui.isConnected2Service())
             {
