@@ -393,9 +393,7 @@ namespace ValviNor
                     sw.Close();
 
                     // Get the response.
-                    WebResponse response = null;
-
-                    response = request.GetResponse();
+                    WebResponse response = request.GetResponse();
 
                     Stream stream = response.GetResponseStream();
                     StreamReader reader = new StreamReader(stream);
